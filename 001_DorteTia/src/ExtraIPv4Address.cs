@@ -255,9 +255,10 @@ namespace DorteTia
 					netMask = CLASS_C_NETMASK;
 				}
 
-				byte[] physicalAddress = nics[0].GetPhysicalAddress().GetAddressBytes();
+				byte[] physicalAddress = Array.Find(nics, nic => nic.GetPhysicalAddress().GetAddressBytes().Length >= 4).GetPhysicalAddress().GetAddressBytes();
 
-				// The last four bytes of the first adapter's physical address seed the host part.
+				// The last four bytes of the physical address of the first adapter that has at least
+				// four bytes seed the host part.
 				for (int j = physicalAddress.Length; j > physicalAddress.Length - 4; j--)
 				{
 					compatAddress = (compatAddress << 8) | physicalAddress[j - 1];
