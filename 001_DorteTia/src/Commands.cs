@@ -31,7 +31,7 @@ namespace DorteTia
 		/// </summary>
 		private const string TFTP_FILE_CMD = "#TFTP_GET {0},{{{{{1}}}}},{2},,{{{{{3}}}}}"+"\0";
 		private const string TFTP_SREC_CMD = "#TFTP_GET {0},{{{{{1}}}}},{2},UPDATE_OEM" +"\0";
-		private const string TFTP_SKIN_CMD = "#TFTP_GET {0},{{{{{1}}}}},{2},,{{index.swf}}"+"\0";
+		private const string TFTP_SKIN_CMD = "#TFTP_GET {0},{{{{{1}}}}},{2},,{{{{index.swf}}}}"+"\0";
 		private const int MAX_TFTP_GET_RESPONSE_SIZE = 1024;
 		private const string DEBUG_LAUNCH_CMD = "#DEBUG LAUNCH {0}" +"\0";
 		private const string DEBUG_KILL_CMD = "#DEBUG KILL {0}" +"\0";
