@@ -475,8 +475,9 @@ namespace SetIPTool
 			if (match.Success)
 			{	// Replace any remaining strange addresses
 				// Any other copies of the attribute, such as a malformed value, are reduced to one
-				// marker and the rest are deleted, so the attribute appears exactly once.
-				network = regex.Replace(network, REPLACEMENT_PLACEHOLDER, 1);
+				// marker, unless the well-formed one already holds it, and the rest are deleted, so
+				// the attribute appears exactly once.
+				network = regex.Replace(network, replaced ? "" : REPLACEMENT_PLACEHOLDER, 1);
 				network = regex.Replace(network, "");
 				replaced = true;
 			}
@@ -816,6 +817,7 @@ namespace SetIPTool
 					// written there first.
 					server_ = new TFTP.Server();
 					server_.GetFileHandler = new TFTP.Server.GetFileDelegate(TFTPFileOpenHandler);
+					server_.MessageHandler = new TFTP.Server.MessageDelegate(TFTPMessage);
 					server_.Start();
 					progressDialog_.Show();
 					SendFileProgress("Updating server configuration");

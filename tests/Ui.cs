@@ -1,0 +1,169 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using SetIPTool;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// Drives SetIPTool's real forms under Xvfb: each form runs on a thread of its own with a
+	/// message loop, and the test reaches it through Invoke.
+	/// </summary>
+	public static class Ui
+	{
+		const BindingFlags ANY = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+		/// <summary>Starts a form on its own UI thread; shown, it runs as Application.Run does.</summary>
+		public static T Start<T>(Func<T> create, bool show) where T : Form
+		{
+			T form = null;
+			ManualResetEvent created = new ManualResetEvent(false);
+			Thread thread = new Thread(() =>
+			{
+				form = create();
+				IntPtr handle = form.Handle;
+				created.Set();
+				if (show)
+				{
+					Application.Run(form);
+				}
+				else
+				{
+					Application.Run();
+				}
+			});
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.IsBackground = true;
+			thread.Start();
+			created.WaitOne();
+			return form;
+		}
+
+		public static void Stop(Form form)
+		{
+			if (!form.IsDisposed)
+			{
+				form.BeginInvoke(new Action(() => { form.Dispose(); Application.ExitThread(); }));
+			}
+		}
+
+		public static T On<T>(Control control, Func<T> call)
+		{
+			return (T)control.Invoke(call);
+		}
+
+		public static void On(Control control, Action call)
+		{
+			control.Invoke(call);
+		}
+
+		/// <summary>Starts a call that may open a modal window, without waiting for it.</summary>
+		public static void Post(Control control, Action call)
+		{
+			control.BeginInvoke(call);
+		}
+
+		public static T WaitFor<T>(Func<T> probe, int timeoutMs = 90000) where T : class
+		{
+			DateTime end = DateTime.Now.AddMilliseconds(timeoutMs);
+			while (DateTime.Now < end)
+			{
+				T found = null;
+				try
+				{
+					found = probe();
+				}
+				catch (InvalidOperationException)
+				{
+					// The list of open forms changed while it was read.
+				}
+				if (found != null)
+				{
+					return found;
+				}
+				Thread.Sleep(100);
+			}
+			throw new TimeoutException("Timed out waiting; open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + " '" + f.Text + "'")));
+		}
+
+		public static T OpenForm<T>(Func<T, bool> match = null) where T : Form
+		{
+			return WaitFor(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.IsHandleCreated && (match == null || match(f))));
+		}
+
+		/// <summary>Waits for a message box, closes it and returns its caption.</summary>
+		public static string CloseMessageBox()
+		{
+			Form box = OpenForm<Form>(f => f.GetType().Name == "MessageBoxForm");
+			string caption = On(box, () => box.Text);
+			On(box, () => box.Close());
+			return caption;
+		}
+
+		public static T Control<T>(Control parent, string name) where T : Control
+		{
+			return (T)parent.Controls.Find(name, true).Single();
+		}
+
+		public static object Field(object target, string name)
+		{
+			return target.GetType().GetField(name, ANY).GetValue(target);
+		}
+
+		public static void SetField(object target, string name, object value)
+		{
+			target.GetType().GetField(name, ANY).SetValue(target, value);
+		}
+
+		public static object Call(object target, string name, params object[] args)
+		{
+			return (target as Type ?? target.GetType()).GetMethod(name, ANY).Invoke(target is Type ? null : target, args);
+		}
+
+		public static ToolStripItem MenuItem(Form1 form, string menu, string item)
+		{
+			MenuStrip strip = Control<MenuStrip>(form, "menuStrip1");
+			return ((ToolStripMenuItem)strip.Items[menu]).DropDownItems[item];
+		}
+
+		public static string Status(Form1 form)
+		{
+			return On(form, () => Control<StatusStrip>(form, "statusStrip1").Items["statusBar"].Text);
+		}
+
+		/// <summary>Waits for discovery in the Connect dialog, chooses the server and waits for the form to show it.</summary>
+		public static void ChooseServer(Form1 form)
+		{
+			DiscoverProgress dialog = OpenForm<DiscoverProgress>();
+			ListBox servers = Control<ListBox>(dialog, "serverList_");
+			WaitFor(() => On(dialog, () => servers.Items.Count) > 0 ? servers : null);
+			Assert.Equal(new object[] { Lab.Server.Name + " (" + Lab.Server.Address + ")" }, On(dialog, () => servers.Items.Cast<object>().ToArray()));
+			On(dialog, () =>
+			{
+				servers.SelectedIndex = 0;
+				Control<Button>(dialog, "okButton_").PerformClick();
+			});
+			WaitFor(() => Status(form) == "Server: " + Lab.Server.Name + " (" + Lab.Server.Address + ")" ? form : null);
+		}
+
+		public static string Address(Form1 form, string prefix)
+		{
+			return On(form, () => string.Join(".", Enumerable.Range(1, 4).Select(i => Control<TextBox>(form, prefix + i).Text)));
+		}
+
+		public static void SetAddress(Form1 form, string prefix, string address)
+		{
+			string[] parts = address.Split('.');
+			On(form, () =>
+			{
+				for (int i = 0; i < 4; i++)
+				{
+					Control<TextBox>(form, prefix + (i + 1)).Text = parts[i];
+				}
+			});
+		}
+	}
+}
