@@ -56,13 +56,14 @@ namespace Tests
 			Assert.False(Ui.On(form, () => Ui.Control<Button>(form, "UpdateSettings").Enabled));
 			Assert.False(Ui.On(form, () => Ui.MenuItem(form, "fileToolStripMenuItem", "disconnectToolStripMenuItem").Enabled));
 
-			Ui.Post(form, () => Ui.MenuItem(form, "helpToolStripMenuItem", "aboutToolStripMenuItem").PerformClick());
+			ManualResetEvent aboutClosed = new ManualResetEvent(false);
+			Ui.Post(form, () => { Ui.MenuItem(form, "helpToolStripMenuItem", "aboutToolStripMenuItem").PerformClick(); aboutClosed.Set(); });
 			About about = Ui.OpenForm<About>();
 			Assert.Contains("SetIPTool", Ui.On(about, () => Ui.Control<Label>(about, "productLabel_").Text));
 			Ui.On(about, () => Ui.Control<Button>(about, "okButton_").PerformClick());
+			Assert.True(aboutClosed.WaitOne(10000));
 
 			Ui.Post(form, () => Ui.MenuItem(form, "fileToolStripMenuItem", "exitToolStripMenuItem").PerformClick());
-			Ui.WaitFor(() => Application.OpenForms.OfType<Form1>().Any() ? null : form, 10000);
 			Assert.True(program.Join(10000));
 		}
 
