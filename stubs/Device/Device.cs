@@ -38,8 +38,6 @@ namespace DeviceStandIn
 		/// <summary>Address, mask, gateway and DNS, as the last ChangeNetworkStatic gave them.</summary>
 		public string[] StaticSettings;
 
-		private TcpListener commands_;
-		private TcpListener settings_;
 		private HttpListener http_;
 
 		public Device(IPAddress address, string type, string serial, string mac)
@@ -66,29 +64,19 @@ namespace DeviceStandIn
 
 		public void Start()
 		{
-			commands_ = new TcpListener(Address, COMMAND_PORT);
-			commands_.Start();
-			Accept(commands_, ServeCommands);
+			TcpListener commands = new TcpListener(Address, COMMAND_PORT);
+			commands.Start();
+			Accept(commands, ServeCommands);
 			if (IsServer)
 			{
-				settings_ = new TcpListener(Address, SETTINGS_PORT);
-				settings_.Start();
-				Accept(settings_, ServeSettings);
+				TcpListener settings = new TcpListener(Address, SETTINGS_PORT);
+				settings.Start();
+				Accept(settings, ServeSettings);
 			}
 			http_ = new HttpListener();
 			http_.Prefixes.Add("http://" + Address + ":80/");
 			http_.Start();
 			http_.BeginGetContext(ServeHttp, http_);
-		}
-
-		public void Stop()
-		{
-			commands_.Stop();
-			if (settings_ != null)
-			{
-				settings_.Stop();
-			}
-			http_.Close();
 		}
 
 		private void Log(string message)
@@ -125,7 +113,7 @@ namespace DeviceStandIn
 				}
 				catch (Exception)
 				{
-					// Stop closed the listener.
+					// The listener failed; the device stops answering on it.
 				}
 			});
 			thread.IsBackground = true;
@@ -392,8 +380,6 @@ namespace DeviceStandIn
 		private const string SOLICIT = "#@ALL:AFRIEND#SOLICIT";
 
 		public readonly List<Device> All;
-		private UdpClient discovery_;
-
 		public Devices(params Device[] devices)
 		{
 			All = devices.ToList();
@@ -405,22 +391,13 @@ namespace DeviceStandIn
 			{
 				device.Start();
 			}
-			discovery_ = new UdpClient();
-			discovery_.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-			discovery_.Client.Bind(new IPEndPoint(IPAddress.Any, DISCOVERY_PORT));
-			discovery_.JoinMulticastGroup(IPAddress.Parse("239.255.16.90"));
+			UdpClient discovery = new UdpClient();
+			discovery.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+			discovery.Client.Bind(new IPEndPoint(IPAddress.Any, DISCOVERY_PORT));
+			discovery.JoinMulticastGroup(IPAddress.Parse("239.255.16.90"));
 			Thread thread = new Thread(Listen);
 			thread.IsBackground = true;
-			thread.Start(discovery_);
-		}
-
-		public void Stop()
-		{
-			discovery_.Close();
-			foreach (Device device in All)
-			{
-				device.Stop();
-			}
+			thread.Start(discovery);
 		}
 
 		private void Listen(object state)
@@ -456,7 +433,7 @@ namespace DeviceStandIn
 			}
 			catch (Exception)
 			{
-				// Stop closed the socket.
+				// The socket failed; discovery stops.
 			}
 		}
 
