@@ -42,10 +42,7 @@ namespace Tests
 		[Fact]
 		public void StartConnectsAtOnceThenCancelAboutAndExit()
 		{
-			Thread program = new Thread(() => typeof(Form1).Assembly.EntryPoint.Invoke(null, null));
-			program.SetApartmentState(ApartmentState.STA);
-			program.IsBackground = true;
-			program.Start();
+			WaitHandle program = Ui.Run(() => typeof(Form1).Assembly.EntryPoint.Invoke(null, null));
 
 			Form1 form = Ui.OpenForm<Form1>();
 			DiscoverProgress dialog = Ui.OpenForm<DiscoverProgress>();
@@ -64,7 +61,7 @@ namespace Tests
 			Assert.True(aboutClosed.WaitOne(10000));
 
 			Ui.Post(form, () => Ui.MenuItem(form, "fileToolStripMenuItem", "exitToolStripMenuItem").PerformClick());
-			Assert.True(program.Join(10000));
+			Assert.True(program.WaitOne(10000));
 		}
 
 		[Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -9,22 +11,66 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Drives SetIPTool's real forms under Xvfb: each form runs on a thread of its own with a
-	/// message loop, and the test reaches it through Invoke.
+	/// Drives SetIPTool's real forms under Xvfb: each form runs with a message loop on the one UI
+	/// thread of the tests, and the test reaches it through Invoke.
 	/// </summary>
 	public static class Ui
 	{
 		const BindingFlags ANY = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-		/// <summary>Starts a form on its own UI thread; shown, it runs as Application.Run does.</summary>
+		// Mono's Windows Forms shares one X display among all threads, and two message loops at
+		// once take each other's events (a list box that scrolls then waits for ever, or a crash),
+		// so every form, and the program itself, runs on this one thread, one after another.
+		static readonly BlockingCollection<Action> jobs_ = new BlockingCollection<Action>();
+		static Control marshal_;
+		static Form running_;
+		static readonly Dictionary<Form, WaitHandle> forms_ = new Dictionary<Form, WaitHandle>();
+
+		static Ui()
+		{
+			Thread thread = new Thread(() =>
+			{
+				marshal_ = new Control();
+				IntPtr handle = marshal_.Handle;
+				foreach (Action job in jobs_.GetConsumingEnumerable())
+				{
+					job();
+				}
+			});
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.IsBackground = true;
+			thread.Start();
+		}
+
+		/// <summary>Runs a job on the UI thread; the handle is set once it has returned.</summary>
+		public static WaitHandle Run(Action job)
+		{
+			ManualResetEvent done = new ManualResetEvent(false);
+			jobs_.Add(() =>
+			{
+				try
+				{
+					job();
+				}
+				catch (Exception e)
+				{
+					Console.WriteLine(e);
+				}
+				done.Set();
+			});
+			return done;
+		}
+
+		/// <summary>Starts a form on the UI thread; shown, it runs as Application.Run does.</summary>
 		public static T Start<T>(Func<T> create, bool show) where T : Form
 		{
 			T form = null;
 			ManualResetEvent created = new ManualResetEvent(false);
-			Thread thread = new Thread(() =>
+			WaitHandle done = Run(() =>
 			{
 				form = create();
 				IntPtr handle = form.Handle;
+				running_ = form;
 				created.Set();
 				if (show)
 				{
@@ -34,19 +80,31 @@ namespace Tests
 				{
 					Application.Run();
 				}
+				running_ = null;
+				form.Dispose();
 			});
-			thread.SetApartmentState(ApartmentState.STA);
-			thread.IsBackground = true;
-			thread.Start();
-			created.WaitOne();
+			Assert.True(WaitHandle.WaitAny(new[] { created, done }, 60000) == 0, "The form did not start.");
+			forms_[form] = done;
 			return form;
 		}
 
+		/// <summary>
+		/// Ends the form's message loop. A quit message ends only the innermost loop, and a message
+		/// box that is still closing runs one of its own, so it is posted until the loop has ended.
+		/// </summary>
 		public static void Stop(Form form)
 		{
-			if (!form.IsDisposed)
+			for (int tries = 0; !forms_[form].WaitOne(0); tries++)
 			{
-				form.BeginInvoke(new Action(() => { form.Dispose(); Application.ExitThread(); }));
+				Assert.True(tries < 20, "The form's message loop did not end.");
+				marshal_.BeginInvoke(new Action(() =>
+				{
+					if (running_ == form)
+					{
+						Application.ExitThread();
+					}
+				}));
+				forms_[form].WaitOne(500);
 			}
 		}
 
