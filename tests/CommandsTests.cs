@@ -142,7 +142,7 @@ namespace Tests
 
 			Assert.Equal("", Lab.Server.Serial);
 			Assert.Equal("00:50:c2:00:01:1e", Lab.Server.Mac);
-			Assert.Equal(restarts + 1, Lab.Server.Restarts);
+			Assert.True(SpinWait.SpinUntil(() => Lab.Server.Restarts == restarts + 1, 5000));
 			Lab.Server.Serial = "S1234";
 		}
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -32,7 +33,8 @@ namespace Tests
 			{
 				server.Stop();
 			}
-			Assert.Contains(messages, message => message.StartsWith("TFTP: refused"));
+			// The server reports the refusal after it has sent the ERROR packet, on its own thread.
+			Assert.True(SpinWait.SpinUntil(() => { lock (messages) { return messages.Exists(message => message.StartsWith("TFTP: refused")); } }, 5000));
 		}
 	}
 }
