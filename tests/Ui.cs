@@ -204,7 +204,10 @@ namespace Tests
 				servers.SelectedIndex = 0;
 				Control<Button>(dialog, "okButton_").PerformClick();
 			});
-			WaitFor(() => Status(form) == "Server: " + Lab.Server.Name + " (" + Lab.Server.Address + ")" ? form : null);
+			// On a reconnect the status names the server already, so the wait is also for the end of
+			// Connect, which enables the form again; a form stopped before then never ends its loop.
+			WaitFor(() => Status(form) == "Server: " + Lab.Server.Name + " (" + Lab.Server.Address + ")" &&
+				On(form, () => Control<RadioButton>(form, "DHCPAddress").Enabled) ? form : null);
 		}
 
 		public static string Address(Form1 form, string prefix)
