@@ -2,8 +2,10 @@
 # The network lab: runs COMMAND inside the project's own network namespace, never on this
 # machine's network. The namespace holds a veth pair (lab0, lab1) with this PC's address
 # 192.168.50.1/24 and the device stand-ins' 192.168.50.2/24 and 192.168.50.3/24 on lab0, and a
-# default route through lab0, so that broadcasts and multicasts stay inside. It also builds the
-# Windows DLL stand-in (stubs/winapi) and points LD_LIBRARY_PATH at it.
+# default route through lab0, so that broadcasts and multicasts stay inside. lab1 holds
+# 10.9.0.1/24 and the physical address 02:00:00:00:00:00, so that this PC has a second working
+# adapter, and the first physical address, which seeds added addresses, ends in 00. It also
+# builds the Windows DLL stand-in (stubs/winapi) and points LD_LIBRARY_PATH at it.
 # Usage: stubs/lab.sh COMMAND [ARGS...]
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
@@ -15,7 +17,8 @@ if ! ip netns list | grep -qw "$ns"; then
 	ip -n "$ns" link set lo up
 	ip -n "$ns" link add lab0 type veth peer name lab1
 	ip -n "$ns" link set lab0 up
-	ip -n "$ns" link set lab1 up
+	ip -n "$ns" link set lab1 address 02:00:00:00:00:00 up
+	ip -n "$ns" addr add 10.9.0.1/24 dev lab1
 	for host in 1 2 3; do
 		ip -n "$ns" addr add "192.168.50.$host/24" dev lab0
 	done

@@ -109,6 +109,26 @@ namespace Tests
 			}
 
 			Assert.Equal(File.ReadAllBytes(srec.FullName), Lab.Server.OemImage);
+
+			// An S-record that the TFTP server can no longer open fails after the restart, and that
+			// failure is returned, not resent.
+			FileInfo lost = Lab.TempFile("lost.srec", 10);
+			Assert.Equal(10, lost.Length);
+			File.Delete(lost.FullName);
+			tftp = Lab.StartTftp();
+			try
+			{
+				string error = "not completed";
+				ManualResetEvent completed = new ManualResetEvent(false);
+				Commands.UpdateFirmwareAsync(Lab.Server.Address, firmware, null, null, lost, new List<FileInfo>(), Feedback,
+					result => { error = result; completed.Set(); });
+				Assert.True(completed.WaitOne(180000));
+				Assert.Contains("failed", error);
+			}
+			finally
+			{
+				tftp.Stop();
+			}
 		}
 
 		[Fact]

@@ -46,13 +46,15 @@ namespace Tests
 			IPAddress target = IPAddress.Parse("172.20.0.9");
 			ExtraIPv4Address added = ExtraIPv4Address.AddCompatibleIPAddressIfRequired(target);
 
-			Assert.NotNull(added);
-			Assert.NotEqual(target, added);
-			byte[] bytes = added.GetAddressBytes();
-			Assert.Equal(new byte[] { 172, 20 }, bytes.Take(2));
+			// The lab's two working adapters get one address each. The range is seeded by lab1's
+			// physical address, whose last octet, 00, moves up to 1.
+			IPAddress second = IPAddress.Parse("172.20.0.2");
+			Assert.Equal(IPAddress.Parse("172.20.0.1"), added);
 			Assert.True(OnThisMachine(added));
+			Assert.True(OnThisMachine(second));
 			added.Close();
 			Assert.False(OnThisMachine(added));
+			Assert.False(OnThisMachine(second));
 		}
 	}
 }

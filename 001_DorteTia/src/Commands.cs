@@ -1107,7 +1107,7 @@ namespace DorteTia
 		/// Waits two minutes and then reconnects until the device accepts the connection. Refused,
 		/// reset and interrupted connections are retried with no limit. Timeouts count toward a
 		/// limit of 10 only while the socket is being set up and connected. A "busy" reply is
-		/// resent every 10 seconds.
+		/// resent every 10 seconds, and any other result is returned.
 		/// </summary>
 		private static string ExecuteAfterRestart(IPAddress addr, InvokedCall<string> feedback, SendNetStreamCommandsDelegate execute, Object context)
 		{
@@ -1151,10 +1151,9 @@ namespace DorteTia
 						err = execute(s, extraAddr, feedback, context);
 					} while (err != null && err.Contains("busy"));
 					
-					if (err == null)
-					{
-						break;
-					}
+					// Once the command ran, its result is final: a failure other than "busy" is
+					// returned, not resent.
+					break;
 				}
 				catch(SocketException socketEx)
 				{

@@ -97,88 +97,96 @@ namespace DorteTia
 
 			pIpAddrTable = Marshal.AllocHGlobal((int)outBufLen);
 
-			if (GetIpAddrTable(pIpAddrTable, ref outBufLen, 0) == 0)
+			// The table is freed however the lookup ends.
+			try
 			{
-				uint i;
-
-				uint n = (uint)Marshal.ReadInt32(pIpAddrTable);
-				// Rows start after dwNumEntries. OffsetOf finds that start, so padding in the
-				// declared layout is respected.
-				IntPtr p = new IntPtr(pIpAddrTable.ToInt64() + Marshal.OffsetOf(typeof(MIB_IPADDRTABLE), "table").ToInt64());
-
-				MIB_IPADDRROW row = new MIB_IPADDRROW();
-
-				List<uint> workingNics = new List<uint>();
-
-				for (i = 0; i < n; i++)
+				if (GetIpAddrTable(pIpAddrTable, ref outBufLen, 0) == 0)
 				{
-					Marshal.PtrToStructure(p, row);
+					uint i;
 
-					if ((row.wType & MIB_IPADDR_DISCONNECTED) == 0)
+					uint n = (uint)Marshal.ReadInt32(pIpAddrTable);
+					// Rows start after dwNumEntries. OffsetOf finds that start, so padding in the
+					// declared layout is respected.
+					IntPtr p = new IntPtr(pIpAddrTable.ToInt64() + Marshal.OffsetOf(typeof(MIB_IPADDRTABLE), "table").ToInt64());
+
+					MIB_IPADDRROW row = new MIB_IPADDRROW();
+
+					List<uint> workingNics = new List<uint>();
+
+					for (i = 0; i < n; i++)
 					{
-						// A connected row already on the target's subnet means the target is
-						// reachable. The result then holds no handles, so Close deletes nothing.
-						if ((target != null) && ((row.dwAddr & row.dwMask) == commonAddress))
+						Marshal.PtrToStructure(p, row);
+
+						if ((row.wType & MIB_IPADDR_DISCONNECTED) == 0)
 						{
-							targetExists = true;
-							addr2 = new ExtraIPv4Address(new uint[0], row.dwAddr);
-							break;
-						}
-						else if (IPv4AddressNetMask(row.dwAddr) != 0)
-						{
-							// One adapter can own several rows, but each adapter gets only one
-							// added address.
-							if (!workingNics.Contains(row.dwIndex))
+							// A connected row already on the target's subnet means the target is
+							// reachable. The result then holds no handles, so Close deletes nothing.
+							if ((target != null) && ((row.dwAddr & row.dwMask) == commonAddress))
 							{
-								workingNics.Add(row.dwIndex);
+								targetExists = true;
+								addr2 = new ExtraIPv4Address(new uint[0], row.dwAddr);
+								break;
 							}
+							else if (IPv4AddressNetMask(row.dwAddr) != 0)
+							{
+								// One adapter can own several rows, but each adapter gets only one
+								// added address.
+								if (!workingNics.Contains(row.dwIndex))
+								{
+									workingNics.Add(row.dwIndex);
+								}
 
-							workingNic = true;
+								workingNic = true;
+							}
 						}
+
+						p = new IntPtr(p.ToInt64() + Marshal.SizeOf(typeof(MIB_IPADDRROW)));
 					}
 
-					p = new IntPtr(p.ToInt64() + Marshal.SizeOf(typeof(MIB_IPADDRROW)));
-				}
-
-				if (workingNic && !targetExists)
-				{
-					uint compatAddress, compatNetMask, n2;
-
-					if (addr == null)
+					if (workingNic && !targetExists)
 					{
-						compatNetMask = IPv4AddressNetMask(targetAddress);
-						compatAddress = IPv4CompatibleAddressRange(targetAddress, compatNetMask, (uint)(workingNics.Count));
-					}
-					else
-					{
-						compatAddress = IPv4AddressAsUInt(addr);
-						compatNetMask = IPv4AddressAsUInt(netMask);
-					}
+						uint compatAddress, compatNetMask, n2, hostStep = 0;
 
-					List<uint> addedAddresses = new List<uint>();
-
-					foreach (uint idx in workingNics)
-					{
-						// The NTE instance lands in n, which the loop no longer needs. Only the
-						// context is kept, because DeleteIPAddress needs only that.
-						if (AddIPAddress(compatAddress, compatNetMask, idx, out n2, out n) == 0)
+						if (addr == null)
 						{
-							addedAddresses.Add(n2);
+							compatNetMask = IPv4AddressNetMask(targetAddress);
+							compatAddress = IPv4CompatibleAddressRange(targetAddress, compatNetMask, (uint)(workingNics.Count));
+							// The range holds one host number per adapter, in the last octet.
+							hostStep = 0x01000000;
 						}
-					}
+						else
+						{
+							compatAddress = IPv4AddressAsUInt(addr);
+							compatNetMask = IPv4AddressAsUInt(netMask);
+						}
 
-					// If every add failed, the result is null, the same as when no adapter
-					// qualified.
-					if (addedAddresses.Count > 0)
-					{
-						addr2 = new ExtraIPv4Address(addedAddresses.ToArray(), compatAddress);
+						List<uint> addedAddresses = new List<uint>();
+
+						foreach (uint idx in workingNics)
+						{
+							// The NTE instance lands in n, which the loop no longer needs. Only the
+							// context is kept, because DeleteIPAddress needs only that.
+							if (AddIPAddress(compatAddress + hostStep * (uint)workingNics.IndexOf(idx), compatNetMask, idx, out n2, out n) == 0)
+							{
+								addedAddresses.Add(n2);
+							}
+						}
+
+						// If every add failed, the result is null, the same as when no adapter
+						// qualified.
+						if (addedAddresses.Count > 0)
+						{
+							addr2 = new ExtraIPv4Address(addedAddresses.ToArray(), compatAddress);
+						}
 					}
 				}
 			}
-
-			if (pIpAddrTable != IntPtr.Zero)
+			finally
 			{
-				Marshal.FreeHGlobal(pIpAddrTable);
+				if (pIpAddrTable != IntPtr.Zero)
+				{
+					Marshal.FreeHGlobal(pIpAddrTable);
+				}
 			}
 
 			return addr2;
@@ -255,10 +263,11 @@ namespace DorteTia
 					netMask = CLASS_C_NETMASK;
 				}
 
-				byte[] physicalAddress = Array.Find(nics, nic => nic.GetPhysicalAddress().GetAddressBytes().Length >= 4).GetPhysicalAddress().GetAddressBytes();
+				NetworkInterface seedNic = Array.Find(nics, nic => nic.GetPhysicalAddress().GetAddressBytes().Length >= 4);
+				byte[] physicalAddress = (seedNic == null) ? new byte[4] : seedNic.GetPhysicalAddress().GetAddressBytes();
 
 				// The last four bytes of the physical address of the first adapter that has at least
-				// four bytes seed the host part.
+				// four bytes seed the host part, or zeros when no adapter has four.
 				for (int j = physicalAddress.Length; j > physicalAddress.Length - 4; j--)
 				{
 					compatAddress = (compatAddress << 8) | physicalAddress[j - 1];
@@ -293,9 +302,9 @@ namespace DorteTia
 					{
 						sampleAddressFirstByte = 131;
 					}
-
-					compatAddress = (compatAddress & CLASS_C_NETMASK) | (sampleAddressFirstByte << 24);
 				}
+
+				compatAddress = (compatAddress & CLASS_C_NETMASK) | (sampleAddressFirstByte << 24);
 			}
 
 			return compatAddress;
