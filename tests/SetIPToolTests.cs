@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -23,6 +24,8 @@ namespace Tests
 			Lab.Server.Serial = Lab.Panel.Serial = "S1234";
 			Lab.Server.Files.Remove(CONFIG);
 			Lab.Panel.Files.Remove(CONFIG);
+			// A device without a config gets the last config that the program wrote, if any.
+			File.Delete(Path.Combine(Path.GetTempPath(), CONFIG));
 		}
 
 		static void TypeInto(TextBox box, string keys)

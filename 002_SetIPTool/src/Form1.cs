@@ -255,8 +255,9 @@ namespace SetIPTool
 					currentServerName_ = disc.chosenServerName_;
 					currentPanel_ = disc.matchingPanelAddr_;
 					// The panel config is fetched only when discovery found a matching panel.
-					// Otherwise it stays null, and the panel fields and checks are skipped.
+					// Otherwise it is null, and the panel fields and checks are skipped.
 					serverConfig_ = GetConfigFile(currentServer_);
+					panelConfig_ = null;
 					if (currentPanel_ != null)
 					{
 						panelConfig_ = GetConfigFile(currentPanel_);
@@ -307,6 +308,8 @@ namespace SetIPTool
 						result[0] += new string(buffer, 0, bufferFilledByteCount);
 						bufferFilledByteCount = responseReader.Read(buffer, 0, buffer.Length);
 					}
+					responseReader.Close();
+					response.Close();
 				}
 				catch (System.Net.WebException wex)
 				{
@@ -327,9 +330,9 @@ namespace SetIPTool
 					// Attempt to obtain the last downloaded configuration file
 					try
 					{
-						// The fallback reads the config file from the working directory by its
-						// target name.
-						FileStream file = File.OpenRead(Path.Combine(Environment.CurrentDirectory, TARGET_CONFIG_FILE_NAME));
+						// The fallback reads the config file from the temp folder by its target
+						// name, where UpdateConfig last wrote it.
+						FileStream file = File.OpenRead(Path.Combine(Path.GetTempPath(), TARGET_CONFIG_FILE_NAME));
 						byte[] buffer = new byte[SOPHIA_MAX_RESPONSE_SIZE];
 						result[0] = "";
 						while (file.CanRead)
@@ -416,7 +419,7 @@ namespace SetIPTool
 						match = regex.Match(network);
 						if (match.Success)
 						{
-							if (result[16].Equals("0"))
+							if (result[17].Equals("0"))
 							{
 								result[18] = "1";
 							}
@@ -566,6 +569,8 @@ namespace SetIPTool
 					bitPos++;
 					mask = mask >> 1;
 				}
+				// An all-zero mask has no set bit, and is invalid too.
+				showSettings = showSettings && maskSequenceDone;
 				if (!showSettings)
 				{
 					messageTitle = "Invalid Netmask";
