@@ -151,7 +151,8 @@ namespace DorteTia
 						{
 							compatNetMask = IPv4AddressNetMask(targetAddress);
 							compatAddress = IPv4CompatibleAddressRange(targetAddress, compatNetMask, (uint)(workingNics.Count));
-							// The range holds one host number per adapter, in the last octet.
+							// The range holds one host number per adapter, in the last octet. Each
+							// added address takes the next, so the result is the first one added.
 							hostStep = 0x01000000;
 						}
 						else
@@ -166,7 +167,7 @@ namespace DorteTia
 						{
 							// The NTE instance lands in n, which the loop no longer needs. Only the
 							// context is kept, because DeleteIPAddress needs only that.
-							if (AddIPAddress(compatAddress + hostStep * (uint)workingNics.IndexOf(idx), compatNetMask, idx, out n2, out n) == 0)
+							if (AddIPAddress(compatAddress + hostStep * (uint)addedAddresses.Count, compatNetMask, idx, out n2, out n) == 0)
 							{
 								addedAddresses.Add(n2);
 							}
