@@ -184,7 +184,7 @@ namespace Tests
 				Assert.Contains("Successfully updated server settings via Sophia", steps);
 				Assert.Contains("PASS: Configuration downloaded to front panel successfully.", steps);
 				// The TFTP server reports a transfer on its own thread, after the device has its last block.
-				Assert.True(SpinWait.SpinUntil(() => Ui.On(progress, () => Ui.Control<ListBox>(progress, "messageList_").Items.Cast<string>().Any(step => step.StartsWith("TFTP: sent "))), 5000));
+				Ui.WaitFor(() => Ui.On(progress, () => Ui.Control<ListBox>(progress, "messageList_").Items.Cast<string>().FirstOrDefault(step => step.StartsWith("TFTP: sent "))), 5000);
 				Assert.Contains("IP=\"192.168.60.10\" IPMask=\"255.255.255.0\" gatewayIP=\"192.168.60.1\" DNS=\"192.168.60.2\"", Encoding.UTF8.GetString(Lab.Server.Files[CONFIG]));
 				Assert.Contains("IP=\"192.168.60.11\"", Encoding.UTF8.GetString(Lab.Panel.Files[CONFIG]));
 				Assert.Equal(new[] { "192.168.60.10", "255.255.255.0", "192.168.60.1", "192.168.60.2" }, Lab.Server.StaticSettings);
