@@ -223,8 +223,8 @@ namespace DorteTia
 			{
 				IPEndPoint listenEndpoint = new IPEndPoint(IPAddress.Any, DISCOVERY_PORT);
 				MulticastOption discoveryGroup = new MulticastOption(new IPAddress(DISCOVERY_ADDR));
-				IPEndPoint BuAdEndpoint = new IPEndPoint(new IPAddress(FIRMWARE_BROADCAST_ADDR), FIRMWARE_PORT);
-				IPEndPoint MuAdEndpoint = new IPEndPoint(new IPAddress(DISCOVERY_ADDR), FIRMWARE_PORT);
+				IPEndPoint broadcastEndpoint = new IPEndPoint(new IPAddress(FIRMWARE_BROADCAST_ADDR), FIRMWARE_PORT);
+				IPEndPoint multicastEndpoint = new IPEndPoint(new IPAddress(DISCOVERY_ADDR), FIRMWARE_PORT);
 				byte[] receiveBuffer = new byte[MAX_DISCOVERY_RESPONSE_SIZE];
 				EndPoint receiveEndpoint = new IPEndPoint(IPAddress.Any, 0);
 				// Setting the send time to now makes remaining zero or less on the first pass, so
@@ -266,11 +266,11 @@ namespace DorteTia
 						discoverySend = DateTime.Now.AddMilliseconds(DISCOVERY_RECEIVE_TIMEOUT_MS/DISCOVERY_RECEIVE_TIMEOUT_DIVISOR);
 						listenSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, DORTETIA_MESSAGE_RESPONSE_TIMEOUT_MS);
 						
-						listenSocket.SendTo(DISCOVERY_STRING, BuAdEndpoint);
+						listenSocket.SendTo(DISCOVERY_STRING, broadcastEndpoint);
 						// The solicit goes to both the broadcast and the multicast address, on the
 						// firmware port. Replies arrive on the discovery port this socket listens
 						// on.
-						listenSocket.SendTo(DISCOVERY_STRING, MuAdEndpoint);
+						listenSocket.SendTo(DISCOVERY_STRING, multicastEndpoint);
 					}
 					
 					try
@@ -512,7 +512,7 @@ namespace DorteTia
 			int commandLen;
 			string err = null;
 			string strCmd;
-			string deviceIP = "";
+			string localIP = "";
 			
 			try
 			{
@@ -528,10 +528,10 @@ namespace DorteTia
 				// The first field of the TFTP_GET command is this host's address on the
 				// connection, not the device's address, because the device fetches the file from
 				// here.
-				deviceIP = ((IPEndPoint)s.LocalEndPoint).Address.ToString();
+				localIP = ((IPEndPoint)s.LocalEndPoint).Address.ToString();
 				if (skinFile != null)
 				{
-					strCmd = String.Format(TFTP_SKIN_CMD, deviceIP, GetShortName(skinFile.FullName), skinFile.Length);
+					strCmd = String.Format(TFTP_SKIN_CMD, localIP, GetShortName(skinFile.FullName), skinFile.Length);
 					commandLen = Encoding.ASCII.GetBytes(strCmd, 0, strCmd.Length, buffer, 0);
 					s.Send(buffer, commandLen, SocketFlags.None);
 					err = ReceiveTFTPResult(s, skinFile.Name, feedback);
@@ -539,7 +539,7 @@ namespace DorteTia
 
 				if (err == null && configFile != null)
 				{
-					strCmd = String.Format(TFTP_FILE_CMD, deviceIP, GetShortName(configFile.FullName), configFile.Length, configFile.Name);
+					strCmd = String.Format(TFTP_FILE_CMD, localIP, GetShortName(configFile.FullName), configFile.Length, configFile.Name);
 					commandLen = Encoding.ASCII.GetBytes(strCmd, 0, strCmd.Length, buffer, 0);
 					s.Send(buffer, commandLen, SocketFlags.None);
 					err = ReceiveTFTPResult(s, configFile.Name, feedback);
@@ -549,7 +549,7 @@ namespace DorteTia
 				{
 					foreach(FileInfo f in otherFiles)
 					{
-						strCmd = String.Format(TFTP_FILE_CMD, deviceIP, GetShortName(f.FullName), f.Length, f.Name);
+						strCmd = String.Format(TFTP_FILE_CMD, localIP, GetShortName(f.FullName), f.Length, f.Name);
 						commandLen = Encoding.ASCII.GetBytes(strCmd, 0, strCmd.Length, buffer, 0);
 						s.Send(buffer, commandLen, SocketFlags.None);
 						err = ReceiveTFTPResult(s, f.Name, feedback);
@@ -562,7 +562,7 @@ namespace DorteTia
 				
 				if (err == null)
 				{
-					strCmd = String.Format(TFTP_FIRMWARE_CMD, deviceIP, GetShortName(firmwareFile.FullName), firmwareFile.Length);
+					strCmd = String.Format(TFTP_FIRMWARE_CMD, localIP, GetShortName(firmwareFile.FullName), firmwareFile.Length);
 					commandLen = Encoding.ASCII.GetBytes(strCmd, 0, strCmd.Length, buffer, 0);
 					s.Send(buffer, commandLen, SocketFlags.None);
 					err = ReceiveTFTPResult(s, firmwareFile.Name, feedback);
@@ -607,18 +607,18 @@ namespace DorteTia
 		{
 			byte[] buffer = new byte[MAX_TFTP_GET_RESPONSE_SIZE];
 			FileInfo srecFile = (FileInfo)context;
-			string deviceIP;
+			string localIP;
 			
 			if (extraAddr == null)
 			{
-				deviceIP = ((IPEndPoint)s.LocalEndPoint).Address.ToString();
+				localIP = ((IPEndPoint)s.LocalEndPoint).Address.ToString();
 			}
 			else
 			{
-				deviceIP = extraAddr.ToString();
+				localIP = extraAddr.ToString();
 			}
 			
-			string strCmd = String.Format(TFTP_SREC_CMD, deviceIP, GetShortName(srecFile.FullName), srecFile.Length);
+			string strCmd = String.Format(TFTP_SREC_CMD, localIP, GetShortName(srecFile.FullName), srecFile.Length);
 			int commandLen = Encoding.ASCII.GetBytes(strCmd, 0, strCmd.Length, buffer, 0);
 			s.Send(buffer, commandLen, SocketFlags.None);
 			return ReceiveTFTPResult(s, srecFile.Name, feedback);
@@ -679,7 +679,7 @@ namespace DorteTia
 				byte[] buffer = new byte[MAX_TFTP_GET_RESPONSE_SIZE];
 				int commandLen;
 				string strCmd;
-				string deviceIP = "";
+				string localIP = "";
 				
 				try
 				{
@@ -690,10 +690,10 @@ namespace DorteTia
 					   s.Bind(new IPEndPoint(extraAddr, 0));
 					}
 					s.Connect(addr, FIRMWARE_PORT);
-					deviceIP = ((IPEndPoint)s.LocalEndPoint).Address.ToString();
+					localIP = ((IPEndPoint)s.LocalEndPoint).Address.ToString();
 
 					//copy file to device
-					strCmd = String.Format(TFTP_FILE_CMD, deviceIP, GetShortName(f.FullName), f.Length, f.Name);
+					strCmd = String.Format(TFTP_FILE_CMD, localIP, GetShortName(f.FullName), f.Length, f.Name);
 					commandLen = Encoding.ASCII.GetBytes(strCmd, 0, strCmd.Length, buffer, 0);
 					s.Send(buffer, commandLen, SocketFlags.None);
 					
@@ -850,7 +850,7 @@ namespace DorteTia
 			int commandLen;
 			string err;
 			string strCmd;
-			string deviceIP = "";
+			string localIP = "";
 
 			try
 			{
@@ -861,9 +861,9 @@ namespace DorteTia
 					s.Bind(new IPEndPoint(extraAddr, 0));
 				}
 				s.Connect(addr, FIRMWARE_PORT);
-				deviceIP = ((IPEndPoint)s.LocalEndPoint).Address.ToString();
+				localIP = ((IPEndPoint)s.LocalEndPoint).Address.ToString();
 
-				strCmd = String.Format(TFTP_FILE_CMD, deviceIP, GetShortName(file.FullName), file.Length, targetName);
+				strCmd = String.Format(TFTP_FILE_CMD, localIP, GetShortName(file.FullName), file.Length, targetName);
 				commandLen = Encoding.ASCII.GetBytes(strCmd, 0, strCmd.Length, buffer, 0);
 				s.Send(buffer, commandLen, SocketFlags.None);
 				
@@ -1121,7 +1121,7 @@ namespace DorteTia
 			
 			while (true)
 			{
-				bool sentCommand = false;
+				bool connecting = false;
 				try
 				{
 					s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -1132,7 +1132,7 @@ namespace DorteTia
 					
 					// This flag is true only from socket setup until Connect returns, so that only
 					// connect timeouts are counted against errCount.
-					sentCommand = true;
+					connecting = true;
 					
 					if (extraAddr != null)
 					{
@@ -1140,7 +1140,7 @@ namespace DorteTia
 					}
 					s.Connect(addr, FIRMWARE_PORT);
 					
-					sentCommand = false;
+					connecting = false;
 					
 					do
 					{
@@ -1161,7 +1161,7 @@ namespace DorteTia
 					    socketEx.SocketErrorCode == SocketError.ConnectionReset ||
 					    socketEx.SocketErrorCode == SocketError.ConnectionRefused ||
 					    (socketEx.SocketErrorCode == SocketError.TimedOut &&
-					     (!sentCommand || ++errCount <= 10)))
+					     (!connecting || ++errCount <= 10)))
 					{
 						feedback("Still waiting for device to restart (" + socketEx.SocketErrorCode + ")");
 					}
