@@ -5,10 +5,9 @@ using System.Runtime.InteropServices;
 
 namespace DorteTia
 {
-	#region Dll wrapper definitions
-
 	public class ExtraIPv4Address : System.Net.IPAddress
 	{
+		#region Dll wrapper definitions
 		const ushort MIB_IPADDR_PRIMARY = 0x0001;
 		const ushort MIB_IPADDR_DYNAMIC = 0x0004;
 		const ushort MIB_IPADDR_DISCONNECTED = 0x0008;
@@ -86,7 +85,7 @@ namespace DorteTia
 			uint outBufLen = 0;
 			IntPtr pIpAddrTable = IntPtr.Zero;
 
-			ExtraIPv4Address addr2 = null;
+			ExtraIPv4Address extraAddr = null;
 
 			bool workingNic = false;
 			bool targetExists = false;
@@ -124,7 +123,7 @@ namespace DorteTia
 							if ((target != null) && ((row.dwAddr & row.dwMask) == commonAddress))
 							{
 								targetExists = true;
-								addr2 = new ExtraIPv4Address(new uint[0], row.dwAddr);
+								extraAddr = new ExtraIPv4Address(new uint[0], row.dwAddr);
 								break;
 							}
 							else if (IPv4AddressNetMask(row.dwAddr) != 0)
@@ -145,7 +144,7 @@ namespace DorteTia
 
 					if (workingNic && !targetExists)
 					{
-						uint compatAddress, compatNetMask, n2, hostStep = 0;
+						uint compatAddress, compatNetMask, nteContext, hostStep = 0;
 
 						if (addr == null)
 						{
@@ -167,9 +166,9 @@ namespace DorteTia
 						{
 							// The NTE instance lands in n, which the loop no longer needs. Only the
 							// context is kept, because DeleteIPAddress needs only that.
-							if (AddIPAddress(compatAddress + hostStep * (uint)addedAddresses.Count, compatNetMask, idx, out n2, out n) == 0)
+							if (AddIPAddress(compatAddress + hostStep * (uint)addedAddresses.Count, compatNetMask, idx, out nteContext, out n) == 0)
 							{
-								addedAddresses.Add(n2);
+								addedAddresses.Add(nteContext);
 							}
 						}
 
@@ -177,7 +176,7 @@ namespace DorteTia
 						// qualified.
 						if (addedAddresses.Count > 0)
 						{
-							addr2 = new ExtraIPv4Address(addedAddresses.ToArray(), compatAddress);
+							extraAddr = new ExtraIPv4Address(addedAddresses.ToArray(), compatAddress);
 						}
 					}
 				}
@@ -190,14 +189,14 @@ namespace DorteTia
 				}
 			}
 
-			return addr2;
+			return extraAddr;
 		}
 
 		/// <summary>
 		/// The value is in the same byte order as the table rows, which IPAddress(long) also
 		/// expects.
 		/// </summary>
-		private ExtraIPv4Address(uint[] handles, uint address) : base((long)address)
+		private ExtraIPv4Address(uint[] handles, uint address) : base(address)
 		{
 			handles_ = handles;
 		}
@@ -277,35 +276,35 @@ namespace DorteTia
 				compatAddress = (compatAddress & ~netMask) | (targetAddress & netMask);
 
 				// The top byte holds the last octet, which is the host number here.
-				uint sampleAddressFirstByte = (compatAddress & 0xFF000000) >> 24;
-				uint targetAddressFirstByte = (targetAddress & 0xFF000000) >> 24;
+				uint sampleHostOctet = (compatAddress & 0xFF000000) >> 24;
+				uint targetHostOctet = (targetAddress & 0xFF000000) >> 24;
 
 				// A host octet of 0 is moved to 1, and a value near 255 is lowered so that
 				// numberRequired values fit below 255.
-				if (sampleAddressFirstByte == 0)
+				if (sampleHostOctet == 0)
 				{
-					sampleAddressFirstByte = 1;
+					sampleHostOctet = 1;
 				}
-				else if (sampleAddressFirstByte + numberRequired - 1 >= 255)
+				else if (sampleHostOctet + numberRequired - 1 >= 255)
 				{
-					sampleAddressFirstByte = 255 - numberRequired;
+					sampleHostOctet = 255 - numberRequired;
 				}
 
 				// If the target's own host octet falls in that range, another value is chosen so
 				// the added address does not equal the target's.
-				if ((sampleAddressFirstByte <= targetAddressFirstByte) && (sampleAddressFirstByte + numberRequired > targetAddressFirstByte))
+				if ((sampleHostOctet <= targetHostOctet) && (sampleHostOctet + numberRequired > targetHostOctet))
 				{
 					if ((targetAddress & 0xFF000000) > 0x80000000)
 					{
-						sampleAddressFirstByte = 3;
+						sampleHostOctet = 3;
 					}
 					else
 					{
-						sampleAddressFirstByte = 131;
+						sampleHostOctet = 131;
 					}
 				}
 
-				compatAddress = (compatAddress & CLASS_C_NETMASK) | (sampleAddressFirstByte << 24);
+				compatAddress = (compatAddress & CLASS_C_NETMASK) | (sampleHostOctet << 24);
 			}
 
 			return compatAddress;
