@@ -511,24 +511,24 @@ namespace SetIPTool
 
 		private void UpdateSettings_Click(object sender, System.EventArgs e)
 		{
-			bool showSettings = true;
+			bool settingsValid = true;
 			if (!DHCPAddress.Checked)
 			{
 				// The Tag values are used rather than Text because Text is blanked in DHCP mode,
 				// while Tag keeps the last non-empty entry. A part that fails to parse makes the
 				// whole address 0.
-				uint dHCPIPAddr = UIntAddressFromAddressParts((string)IPAddr1.Tag, (string)IPAddr2.Tag, (string)IPAddr3.Tag, (string)IPAddr4.Tag);
-				uint dHCPPanelIPAddr = UIntAddressFromAddressParts((string)PanelIPAddr1.Tag, (string)PanelIPAddr2.Tag, (string)PanelIPAddr3.Tag, (string)PanelIPAddr4.Tag);
-				uint dHCPNetMask = UIntAddressFromAddressParts((string)NetMask1.Tag, (string)NetMask2.Tag, (string)NetMask3.Tag, (string)NetMask4.Tag);
-				uint dHCPGateway = UIntAddressFromAddressParts((string)Gateway1.Tag, (string)Gateway2.Tag, (string)Gateway3.Tag, (string)Gateway4.Tag);
-				uint dHCPDNS = UIntAddressFromAddressParts((string)DNS1.Tag, (string)DNS2.Tag, (string)DNS3.Tag, (string)DNS4.Tag);
+				uint ipAddr = UIntAddressFromAddressParts((string)IPAddr1.Tag, (string)IPAddr2.Tag, (string)IPAddr3.Tag, (string)IPAddr4.Tag);
+				uint panelIPAddr = UIntAddressFromAddressParts((string)PanelIPAddr1.Tag, (string)PanelIPAddr2.Tag, (string)PanelIPAddr3.Tag, (string)PanelIPAddr4.Tag);
+				uint netMask = UIntAddressFromAddressParts((string)NetMask1.Tag, (string)NetMask2.Tag, (string)NetMask3.Tag, (string)NetMask4.Tag);
+				uint gateway = UIntAddressFromAddressParts((string)Gateway1.Tag, (string)Gateway2.Tag, (string)Gateway3.Tag, (string)Gateway4.Tag);
+				uint dnsServer = UIntAddressFromAddressParts((string)DNS1.Tag, (string)DNS2.Tag, (string)DNS3.Tag, (string)DNS4.Tag);
 				string messageTitle = null;
 				string messageBody = null;
 				
 				uint reservedBits;
 				// A 10.x.x.x server may use a mask from /8 up. Any other address needs at least
 				// /16.
-				if ((dHCPIPAddr & 0xff000000) == 0x0a000000)
+				if ((ipAddr & 0xff000000) == 0x0a000000)
 				{
 					reservedBits = 24;
 				}
@@ -540,8 +540,8 @@ namespace SetIPTool
 				// Check that the net mask only masks the last few bits
 				uint bitPos = 0;
 				bool maskSequenceDone = false;
-				uint mask = dHCPNetMask;
-				while (bitPos < 32 && showSettings != false)
+				uint mask = netMask;
+				while (bitPos < 32 && settingsValid)
 				{
 					if ((mask & 1) == 1)
 					{
@@ -549,7 +549,7 @@ namespace SetIPTool
 						{
 							if (bitPos < 4 || bitPos > reservedBits)
 							{
-								showSettings = false;
+								settingsValid = false;
 							}
 							else
 							{
@@ -563,15 +563,15 @@ namespace SetIPTool
 						// Example: 255.255.0.255.
 						if (maskSequenceDone)
 						{
-							showSettings = false;
+							settingsValid = false;
 						}
 					}
 					bitPos++;
 					mask = mask >> 1;
 				}
 				// An all-zero mask has no set bit, and is invalid too.
-				showSettings = showSettings && maskSequenceDone;
-				if (!showSettings)
+				settingsValid = settingsValid && maskSequenceDone;
+				if (!settingsValid)
 				{
 					messageTitle = "Invalid Netmask";
 					if (reservedBits == 16)
@@ -584,10 +584,10 @@ namespace SetIPTool
 					}
 				}
 				
-				if (showSettings)
+				if (settingsValid)
 				{
-					showSettings = AddressIsPrivate(dHCPIPAddr);
-					if (!showSettings)
+					settingsValid = AddressIsPrivate(ipAddr);
+					if (!settingsValid)
 					{
 						messageTitle = "Non-Private Address";
 						messageBody = "The server address must be in one of the private address ranges:\n10.0.0.1 through 10.255.255.254\n169.254.0.1 through 169.254.255.254\n172.16.0.1 through 172.31.255.254 or\n192.168.0.1 through 192.168.255.254.";
@@ -595,20 +595,20 @@ namespace SetIPTool
 				}
 
 				// Test for address duplication, which visually could cause failure due to picking up reply from the wrong device
-				if (showSettings)
+				if (settingsValid)
 				{
-					showSettings = (dHCPIPAddr != dHCPGateway) && !(dHCPIPAddr == dHCPDNS);
-					if (!showSettings)
+					settingsValid = (ipAddr != gateway) && (ipAddr != dnsServer);
+					if (!settingsValid)
 					{
 						messageTitle = "Invalid Server Address";
 						messageBody = "The server address must differ from the gateway and DNS addresses.";
 					}
 				}
 
-				if (showSettings)
+				if (settingsValid)
 				{
-					showSettings = (dHCPIPAddr != (dHCPIPAddr | ~dHCPNetMask)) && !(dHCPIPAddr == (dHCPIPAddr & dHCPNetMask));
-					if (!showSettings)
+					settingsValid = (ipAddr != (ipAddr | ~netMask)) && (ipAddr != (ipAddr & netMask));
+					if (!settingsValid)
 					{
 						messageTitle = "Invalid Server Address";
 						messageBody = "The server address cannot be the subnet prefix\nor the broadcast address for the subnet.";
@@ -616,27 +616,27 @@ namespace SetIPTool
 				}
 
 				// A zero gateway means none, and its checks are skipped.
-				if (showSettings && dHCPGateway != 0)
+				if (settingsValid && gateway != 0)
 				{
-					showSettings = AddressIsPrivate(dHCPGateway);
-					if (!showSettings)
+					settingsValid = AddressIsPrivate(gateway);
+					if (!settingsValid)
 					{
 						messageTitle = "Non-Private Address";
 						messageBody = "The gateway address must be in one of the private address ranges:\n10.0.0.1 through 10.255.255.254\n169.254.0.1 through 169.254.255.254\n172.16.0.1 through 172.31.255.254 or\n192.168.0.1 through 192.168.255.254.";
 					}
 					else
 					{
-						showSettings = dHCPGateway != (dHCPGateway | ~dHCPNetMask) && !(dHCPGateway == (dHCPGateway & dHCPNetMask));
-						if (!showSettings)
+						settingsValid = gateway != (gateway | ~netMask) && gateway != (gateway & netMask);
+						if (!settingsValid)
 						{
 							messageTitle = "Invalid Gateway Address";
 							messageBody = "The gateway address cannot be the subnet prefix\nor the broadcast address for the subnet.";
 						}
 					}
-					if (showSettings)
+					if (settingsValid)
 					{
-						showSettings = (dHCPIPAddr & dHCPNetMask) == (dHCPGateway & dHCPNetMask);
-						if (!showSettings)
+						settingsValid = (ipAddr & netMask) == (gateway & netMask);
+						if (!settingsValid)
 						{
 							messageTitle = "Invalid Server Address";
 							messageBody = "The server address must be on the same subnet as the gateway address.";
@@ -644,12 +644,12 @@ namespace SetIPTool
 					}
 				}
 
-				if (showSettings && dHCPDNS != 0)
+				if (settingsValid && dnsServer != 0)
 				{
 					// With no gateway, the DNS server must sit on the server's own subnet, or it
 					// cannot be reached.
-					showSettings = dHCPGateway != 0 || (dHCPIPAddr & dHCPNetMask) == (dHCPDNS & dHCPNetMask);
-					if (!showSettings)
+					settingsValid = gateway != 0 || (ipAddr & netMask) == (dnsServer & netMask);
+					if (!settingsValid)
 					{
 						messageTitle = "Inaccessible DNS Server Address";
 						messageBody = "The DNS server address is not on the same subnet as the server\nand no gateway is configured, so it will be inaccessible.";
@@ -658,8 +658,8 @@ namespace SetIPTool
 					{
 						// The prefix and broadcast test on the DNS address applies only when it is
 						// on the server's subnet. A DNS server on another subnet passes this test.
-						showSettings = dHCPDNS != (dHCPDNS | ~dHCPNetMask) && dHCPDNS != (dHCPDNS & dHCPNetMask) || !((dHCPIPAddr & dHCPNetMask) == (dHCPDNS & dHCPNetMask));
-						if (!showSettings)
+						settingsValid = dnsServer != (dnsServer | ~netMask) && dnsServer != (dnsServer & netMask) || (ipAddr & netMask) != (dnsServer & netMask);
+						if (!settingsValid)
 						{
 							messageTitle = "Invalid DNS Server Address";
 							messageBody = "The DNS server address cannot be the subnet prefix\nor the broadcast address for the subnet.";
@@ -668,36 +668,36 @@ namespace SetIPTool
 				}
 
 				// The panel checks run only when discovery found a panel.
-				if (showSettings && currentPanel_ != null)
+				if (settingsValid && currentPanel_ != null)
 				{
-					showSettings = AddressIsPrivate(dHCPPanelIPAddr);
-					if (!showSettings)
+					settingsValid = AddressIsPrivate(panelIPAddr);
+					if (!settingsValid)
 					{
 						messageTitle = "Non-Private Address";
 						messageBody = "The panel address must be in one of the private address ranges:\n10.0.0.1 through 10.255.255.254\n169.254.0.1 through 169.254.255.254\n172.16.0.1 through 172.31.255.254 or\n192.168.0.1 through 192.168.255.254.";
 					}
-					if (showSettings)
+					if (settingsValid)
 					{
-						showSettings = (dHCPPanelIPAddr != dHCPIPAddr) && (dHCPPanelIPAddr != dHCPGateway) && !(dHCPPanelIPAddr == dHCPDNS);
-						if (!showSettings)
+						settingsValid = (panelIPAddr != ipAddr) && (panelIPAddr != gateway) && (panelIPAddr != dnsServer);
+						if (!settingsValid)
 						{
 							messageTitle = "Invalid Panel Address";
 							messageBody = "The panel address must differ from the server, gateway and DNS addresses.";
 						}
 					}
-					if (showSettings)
+					if (settingsValid)
 					{
-						showSettings = dHCPPanelIPAddr != (dHCPPanelIPAddr | ~dHCPNetMask) && !(dHCPPanelIPAddr == (dHCPPanelIPAddr & dHCPNetMask));
-						if (!showSettings)
+						settingsValid = panelIPAddr != (panelIPAddr | ~netMask) && panelIPAddr != (panelIPAddr & netMask);
+						if (!settingsValid)
 						{
 							messageTitle = "Invalid Panel Address";
 							messageBody = "The panel address cannot be the subnet prefix\nor the broadcast address for the subnet.";
 						}
 					}
-					if (showSettings)
+					if (settingsValid)
 					{
-						showSettings = (dHCPIPAddr & dHCPNetMask) == (dHCPPanelIPAddr & dHCPNetMask);
-						if (!showSettings)
+						settingsValid = (ipAddr & netMask) == (panelIPAddr & netMask);
+						if (!settingsValid)
 						{
 							messageTitle = "Invalid Panel Address";
 							messageBody = "The panel address must be on the same subnet as the server address.";
@@ -707,14 +707,14 @@ namespace SetIPTool
 
 				// Only the last failed check sets the message, and the later checks are skipped
 				// once one fails, so the user sees the first problem found.
-				if (!showSettings)
+				if (!settingsValid)
 				{
 					MessageBox.Show(messageBody, messageTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				}
 			}
 
 			// In DHCP mode every check is skipped and the upload starts at once.
-			if (showSettings)
+			if (settingsValid)
 			{
 				UpdateConfig(currentServer_, true);
 			}
