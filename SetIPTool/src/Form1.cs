@@ -788,18 +788,18 @@ namespace SetIPTool
 					addrParts[1],
 					addrParts[2],
 					addrParts[3],
-					(string)NetMask1.Tag,
-					(string)NetMask2.Tag,
-					(string)NetMask3.Tag,
-					(string)NetMask4.Tag,
-					(string)Gateway1.Tag,
-					(string)Gateway2.Tag,
-					(string)Gateway3.Tag,
-					(string)Gateway4.Tag,
-					(string)DNS1.Tag,
-					(string)DNS2.Tag,
-					(string)DNS3.Tag,
-					(string)DNS4.Tag,
+					NetMask1.Tag,
+					NetMask2.Tag,
+					NetMask3.Tag,
+					NetMask4.Tag,
+					Gateway1.Tag,
+					Gateway2.Tag,
+					Gateway3.Tag,
+					Gateway4.Tag,
+					DNS1.Tag,
+					DNS2.Tag,
+					DNS3.Tag,
+					DNS4.Tag,
 					StaticAddress.Checked ? "1" : "0",
 					DHCPAddress.Checked ? "1" : "0");
 				// The file is written under the fixed target name in the temp folder, because that
@@ -1068,15 +1068,13 @@ namespace SetIPTool
 				// A good file upload to the server is not final yet. The network settings must
 				// still be applied over Sophia, and any error text from that step replaces the
 				// null result, so the code below reports it as a failure.
-				if (result == null && downloadingServerConfig_ == true)
+				if (result == null && downloadingServerConfig_)
 				{	// It is successful, but we need to do things with Sophia...
-					IPAddress addr = currentServer_;
-					bool useDHCP = DHCPAddress.Checked;
-					string ipAddr = (string)IPAddr1.Tag + "." + (string)IPAddr2.Tag + "." + (string)IPAddr3.Tag + "." + (string)IPAddr4.Tag;
-					string netMask = (string)NetMask1.Tag + "." + (string)NetMask2.Tag + "." + (string)NetMask3.Tag + "." + (string)NetMask4.Tag;
-					string gateway = (string)Gateway1.Tag + "." + (string)Gateway2.Tag + "." + (string)Gateway3.Tag + "." + (string)Gateway4.Tag;
-					string dnsServer = (string)DNS1.Tag + "." + (string)DNS2.Tag + "." + (string)DNS3.Tag + "." + (string)DNS4.Tag;
-					result = UpdateSophiaConfig(addr, useDHCP, ipAddr, netMask, gateway, dnsServer);
+					string ipAddr = IPAddr1.Tag + "." + IPAddr2.Tag + "." + IPAddr3.Tag + "." + IPAddr4.Tag;
+					string netMask = NetMask1.Tag + "." + NetMask2.Tag + "." + NetMask3.Tag + "." + NetMask4.Tag;
+					string gateway = Gateway1.Tag + "." + Gateway2.Tag + "." + Gateway3.Tag + "." + Gateway4.Tag;
+					string dnsServer = DNS1.Tag + "." + DNS2.Tag + "." + DNS3.Tag + "." + DNS4.Tag;
+					result = UpdateSophiaConfig(currentServer_, DHCPAddress.Checked, ipAddr, netMask, gateway, dnsServer);
 				}
 				bool progressComplete;
 				if (result == null)
@@ -1317,7 +1315,7 @@ namespace SetIPTool
 				   PanelIPAddr3.Text.Length > 0 &&
 				   PanelIPAddr4.Text.Length > 0))));
 
-			disconnectToolStripMenuItem.Enabled = !(currentServer_ == null);
+			disconnectToolStripMenuItem.Enabled = currentServer_ != null;
 		}
 
 		private void InitialiseFields()
