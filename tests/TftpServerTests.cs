@@ -18,7 +18,7 @@ namespace Tests
 			server.MessageHandler = message => { lock (messages) messages.Add(message); };
 			try
 			{
-				using (UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Parse("192.168.50.2"), 0)))
+				using (UdpClient client = new UdpClient(new IPEndPoint(Lab.Server.Address, 0)))
 				{
 					client.Client.ReceiveTimeout = 5000;
 					byte[] request = Encoding.ASCII.GetBytes("\0\u0002upload.bin\0octet\0");
